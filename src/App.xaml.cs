@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RenleVel
+{
+    public partial class App : Application
+    {
+    }
+}
