@@ -103,7 +103,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             FixNo = "31061:1",
             Memo = "",
             SolutionType = "Fix", DeltaX = 1.021, DeltaY = -0.139, DeltaZ = 1.176, DistS = 1.563,
-            CoordX = 24599.069, CoordY = -48176.219,
+            PlaneX = 24599.069, PlaneY = -48176.219,
             EllipsoidH = 634.906, GeoidH = 42.254, Altitude = 592.652,
             SigmaHorz = 0.0034, SigmaVert = 0.0029
         };
@@ -122,7 +122,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             FixNo = "31061:2",
             Memo = "",
             SolutionType = "Fix", DeltaX = 1.022, DeltaY = -0.138, DeltaZ = 1.179, DistS = 1.566,
-            CoordX = 24599.066, CoordY = -48176.218,
+            PlaneX = 24599.066, PlaneY = -48176.218,
             EllipsoidH = 634.904, GeoidH = 42.254, Altitude = 592.650,
             SigmaHorz = 0.0035, SigmaVert = 0.0036
         };
