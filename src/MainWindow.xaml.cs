@@ -179,9 +179,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
     private void RemoveSelected_Click(object sender, RoutedEventArgs e)
     {
-        // Deletion uses the field book grid's selection only, even while the analysis tab is the
-        // one shown.
-        if (ObservationGrid.SelectedItem is ObservationRecord selected)
+        // Deletion uses the selection of the grid that is shown: tab index 1 is the analysis
+        // record grid, as in InputTab_SelectionChanged.
+        var shownGrid = InputTabControl.SelectedIndex == 1 ? KisboGrid : ObservationGrid;
+        if (shownGrid.SelectedItem is ObservationRecord selected)
         {
             var name = selected.PointName;
             Records.Remove(selected);
