@@ -1078,12 +1078,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     {
         try
         {
-            // If the UTF-8 read throws, the file is read again with the system default encoding.
-            return File.ReadAllLines(path, Encoding.UTF8);
+            // If the file is not valid UTF-8, the read throws and the file is read again as Shift_JIS.
+            return File.ReadAllLines(path, new UTF8Encoding(false, true));
         }
         catch
         {
-            return File.ReadAllLines(path, Encoding.Default);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return File.ReadAllLines(path, Encoding.GetEncoding(932));
         }
     }
 
