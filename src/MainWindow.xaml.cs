@@ -610,9 +610,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             var row = new TableRow();
             row.Cells.Add(CreateBodyCell2(record.PointNo + "\n" + record.PointName));
             row.Cells.Add(CreateBodyCell2(record.AntennaHeight?.ToString("F3") ?? ""));
-            var t0 = record.StartTime; var t1 = record.EndTime;
-            string timeCell = t0 + "\n" + t1;
-            row.Cells.Add(CreateBodyCell2(timeCell));
+            row.Cells.Add(CreateBodyCell2(record.StartTime + "\n" + record.EndTime));
             row.Cells.Add(CreateBodyCell2(satStr));
             row.Cells.Add(CreateBodyCell2(record.Weather ?? ""));
             var memoText = (record.Memo ?? "");
@@ -789,8 +787,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
     private Table MakeKisboResultTable()
     {
-        var outer = new Table { CellSpacing = 0, Margin = new Thickness(0, 0, 0, 6) };
-        var tbl = outer;
+        var tbl = new Table { CellSpacing = 0, Margin = new Thickness(0, 0, 0, 6) };
         tbl.Columns.Add(new TableColumn { Width = new GridLength(62)  }); // 観測点番号・名称
         tbl.Columns.Add(new TableColumn { Width = new GridLength(40)  }); // 解の種類 (Fix/Float)
         tbl.Columns.Add(new TableColumn { Width = new GridLength(120) }); // 基線ベクトル成分
@@ -877,7 +874,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
           }
         }
 
-        return outer;
+        return tbl;
     }
 
     private static TableCell KisboLabelCell(string text)
