@@ -581,12 +581,12 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
         // ヘッダー行
         var obsHeader = new TableRow { Background = new SolidColorBrush(Color.FromRgb(225,231,240)) };
-        obsHeader.Cells.Add(CreateBodyCell2("観測点\n番 号\n名 称", isHeader: true));
-        obsHeader.Cells.Add(CreateBodyCell2("アンテナ高\n(m)", isHeader: true));
-        obsHeader.Cells.Add(CreateBodyCell2("観測開始時刻 (JST)\n観測終了時刻 (JST)", isHeader: true));
-        obsHeader.Cells.Add(CreateBodyCell2("共通受信\n衛星数", isHeader: true));
-        obsHeader.Cells.Add(CreateBodyCell2("天候",  isHeader: true));
-        obsHeader.Cells.Add(CreateBodyCell2("備\u3000考\n(Fix番号:No)", isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("観測点\n番 号\n名 称", isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("アンテナ高\n(m)", isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("観測開始時刻 (JST)\n観測終了時刻 (JST)", isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("共通受信\n衛星数", isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("天候",  isHeader: true));
+        obsHeader.Cells.Add(CreateMultilineBodyCell("備\u3000考\n(Fix番号:No)", isHeader: true));
         obsGroup.Rows.Add(obsHeader);
 
         int rowNo = 1;
@@ -607,11 +607,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             string fixNoStr = string.IsNullOrEmpty(record.FixNo) ? $"({rowNo})" : $"({record.FixNo})";
 
             var row = new TableRow();
-            row.Cells.Add(CreateBodyCell2(record.PointNo + "\n" + record.PointName));
-            row.Cells.Add(CreateBodyCell2(record.AntennaHeight?.ToString("F3") ?? ""));
-            row.Cells.Add(CreateBodyCell2(record.StartTime + "\n" + record.EndTime));
-            row.Cells.Add(CreateBodyCell2(satStr));
-            row.Cells.Add(CreateBodyCell2(record.Weather ?? ""));
+            row.Cells.Add(CreateMultilineBodyCell(record.PointNo + "\n" + record.PointName));
+            row.Cells.Add(CreateMultilineBodyCell(record.AntennaHeight?.ToString("F3") ?? ""));
+            row.Cells.Add(CreateMultilineBodyCell(record.StartTime + "\n" + record.EndTime));
+            row.Cells.Add(CreateMultilineBodyCell(satStr));
+            row.Cells.Add(CreateMultilineBodyCell(record.Weather ?? ""));
             var memoText = (record.Memo ?? "");
             var memoPara = new Paragraph();
             memoPara.Foreground = Brushes.Black;
@@ -640,7 +640,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             {
                 // A non-breaking space keeps each blank row at full line height instead of
                 // collapsing.
-                emptyRow.Cells.Add(CreateBodyCell2("\u00A0"));
+                emptyRow.Cells.Add(CreateMultilineBodyCell("\u00A0"));
             }
             obsGroup.Rows.Add(emptyRow);
           }
@@ -799,13 +799,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         tbl.RowGroups.Add(g);
 
         var hRow = new TableRow { Background = new SolidColorBrush(Color.FromRgb(225,231,240)) };
-        hRow.Cells.Add(CreateBodyCell2("観測点\n番 号\n名 称",              isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("解の\n種類",                         isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("基線ベクトル成分\n(m)\n固定点からの距離(m)", isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("平面直角座標値\n(m)",               isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("高\u3000さ\n(m)",                   isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("σ\n(m)",                             isHeader: true));
-        hRow.Cells.Add(CreateBodyCell2("備\u3000考\n(Fix番号:No)",           isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("観測点\n番 号\n名 称",              isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("解の\n種類",                         isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("基線ベクトル成分\n(m)\n固定点からの距離(m)", isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("平面直角座標値\n(m)",               isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("高\u3000さ\n(m)",                   isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("σ\n(m)",                             isHeader: true));
+        hRow.Cells.Add(CreateMultilineBodyCell("備\u3000考\n(Fix番号:No)",           isHeader: true));
         g.Rows.Add(hRow);
 
         int rowNo = 1;
@@ -852,13 +852,13 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             string memoStr   = (r.Memo ?? "") + (string.IsNullOrEmpty(r.Memo) ? "" : "\n") + fixNoStr;
 
             var row = new TableRow();
-            row.Cells.Add(CreateBodyCell2(r.PointNo + "\n" + r.PointName));
-            row.Cells.Add(CreateBodyCell2(r.SolutionType ?? "")); // Fix / Float
-            row.Cells.Add(CreateBodyCell2(deltaStr));
-            row.Cells.Add(CreateBodyCell2(planeStr));
-            row.Cells.Add(CreateBodyCell2(heightStr));
-            row.Cells.Add(CreateBodyCell2(sigmaStr));
-            row.Cells.Add(CreateBodyCell2(memoStr));
+            row.Cells.Add(CreateMultilineBodyCell(r.PointNo + "\n" + r.PointName));
+            row.Cells.Add(CreateMultilineBodyCell(r.SolutionType ?? "")); // Fix / Float
+            row.Cells.Add(CreateMultilineBodyCell(deltaStr));
+            row.Cells.Add(CreateMultilineBodyCell(planeStr));
+            row.Cells.Add(CreateMultilineBodyCell(heightStr));
+            row.Cells.Add(CreateMultilineBodyCell(sigmaStr));
+            row.Cells.Add(CreateMultilineBodyCell(memoStr));
             g.Rows.Add(row);
             rowNo++;
         }
@@ -868,7 +868,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
           for (int i = 0; i < filler; i++)
           {
             var emptyRow = new TableRow();
-            for (int i2 = 0; i2 < 7; i2++) emptyRow.Cells.Add(CreateBodyCell2("\u00A0"));
+            for (int i2 = 0; i2 < 7; i2++) emptyRow.Cells.Add(CreateMultilineBodyCell("\u00A0"));
             g.Rows.Add(emptyRow);
           }
         }
@@ -954,7 +954,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         return row;
     }
 
-    private static TableCell CreateBodyCell2(string text, bool isHeader = false, int rowSpan = 1)
+    private static TableCell CreateMultilineBodyCell(string text, bool isHeader = false, int rowSpan = 1)
     {
         var para = new Paragraph { Foreground = Brushes.Black, Margin = new Thickness(0), LineHeight = 16, LineStackingStrategy = LineStackingStrategy.BlockLineHeight };
         // Each "\n" becomes a LineBreak. A null text gives one empty run.
